@@ -60,7 +60,7 @@ namespace UnityEngine
             List<Object> found = new List<Object>();
             foreach (GameObject owner in GameObject.all)
             {
-                if (owner.activeInHierarchy) found.AddRange(owner.components.FindAll(type.IsInstanceOfType).ToArray());
+                found.AddRange(owner.components.FindAll(type.IsInstanceOfType).ToArray());
             }
             return found.ToArray();
         }
@@ -85,18 +85,18 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
 
-        /// <summary>Nothing here deactivates an object.</summary>
+        /// <summary>Nothing here deactivates an object, so the stand-in never checks this itself.</summary>
         public bool activeInHierarchy { get { return true; } }
 
         public T GetComponent<T>() where T : Component { return (T)components.Find(component => component is T); }
 
-        /// <summary>Runs Awake, then OnEnable when the component is enabled and its object active.</summary>
+        /// <summary>Runs Awake, then OnEnable when the component is enabled.</summary>
         public T AddComponent<T>() where T : Component, new()
         {
             T component = Attach(new T());
             component.Send("Awake");
             Behaviour behaviour = component as Behaviour;
-            if (behaviour != null && behaviour.enabled && activeInHierarchy) component.Send("OnEnable");
+            if (behaviour != null && behaviour.enabled) component.Send("OnEnable");
             return component;
         }
 
@@ -144,7 +144,7 @@ namespace UnityEngine
             List<T> found = new List<T>();
             foreach (GameObject owner in GameObject.all)
             {
-                if (owner.activeInHierarchy && owner.transform.IsChildOf(transform)) found.AddRange(owner.components.FindAll(component => component is T).ConvertAll(component => (T)component));
+                if (owner.transform.IsChildOf(transform)) found.AddRange(owner.components.FindAll(component => component is T).ConvertAll(component => (T)component));
             }
             return found.ToArray();
         }
@@ -175,13 +175,13 @@ namespace UnityEngine
             {
                 if (on == value) return;
                 on = value;
-                if (gameObject.activeInHierarchy) Send(value ? "OnEnable" : "OnDisable");
+                Send(value ? "OnEnable" : "OnDisable");
             }
         }
 
         internal override void Release()
         {
-            if (on && gameObject.activeInHierarchy) Send("OnDisable");
+            if (on) Send("OnDisable");
             base.Release();
         }
     }
@@ -313,7 +313,7 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        static readonly RenderTexture depthTexture = new RenderTexture(1024, 1024) { name = "_CameraDepthTexture" };
+        static readonly RenderTexture screen = new RenderTexture(1024, 1024), depthTexture = new RenderTexture(1024, 1024) { name = "_CameraDepthTexture" };
         public float nearClipPlane = 0.3f, farClipPlane = 1000f;
         public DepthTextureMode depthTextureMode;
         public RenderTexture targetTexture;
@@ -326,8 +326,7 @@ namespace UnityEngine
             Component[] scripts = gameObject.components.FindAll(component => component is MonoBehaviour && ((Behaviour)component).enabled).ToArray();
             foreach (Component script in scripts) script.Send("OnPreCull");
             if ((depthTextureMode & DepthTextureMode.Depth) != 0) Shader.globals["_CameraDepthTexture"] = depthTexture;
-            RenderTexture source = new RenderTexture(depthTexture.width, depthTexture.height);
-            foreach (Component script in scripts) script.Send("OnRenderImage", source, targetTexture);
+            foreach (Component script in scripts) script.Send("OnRenderImage", screen, targetTexture);
         }
     }
 
