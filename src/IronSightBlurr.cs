@@ -87,11 +87,11 @@ namespace Soltemex.IronSightBlur
             if (shader == null || !shader.isSupported) Logger.LogError("Near-only shader missing/unsupported. Build Tools/IronSightBlurr/Build Shader Bundle and place ironsightblurr-shaders beside the plugin DLL. Effect stays off.");
             if (shader != null)
             {
-                Material info = new Material(shader);
+                Material probe = new Material(shader);
                 // A throwaway material is the only way to read the shader's revision property. It
                 // is destroyed right away, and 0 means the property is absent.
-                shaderRevision = info.HasProperty("_IronSightRevision") ? info.GetFloat("_IronSightRevision") : 0f;
-                UnityEngine.Object.Destroy(info);
+                shaderRevision = probe.HasProperty("_IronSightRevision") ? probe.GetFloat("_IronSightRevision") : 0f;
+                UnityEngine.Object.Destroy(probe);
                 Logger.LogInfo("Shader bundle path=" + bundlePath + "; shader=" + shader.name + "; revision=" + shaderRevision);
                 // The same 104 threshold is checked in LateUpdate, where it keeps the effect off
                 // for the rest of the session.
