@@ -506,8 +506,8 @@ namespace Soltemex.IronSightBlur
             foreach (Component scope in scopes)
             {
                 if (scope == null || !scope.gameObject.activeInHierarchy) continue;
-                Behaviour behaviours = scope as Behaviour;
-                if (behaviours != null && !behaviours.enabled) continue;
+                Behaviour behaviour = scope as Behaviour;
+                if (behaviour != null && !behaviour.enabled) continue;
                 Renderer lens = Lens(scope, "lensRenderer");
                 // Without a lens renderer, the scope's own transform stands in as the eyepiece
                 // position.
